@@ -18,16 +18,14 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver
     {
         public RSAParameters RetrieveRsaParamsFromPublicKey(string pem)
         {
-            using (var reader1 = new StringReader(pem))
+            using (var reader = new StringReader(pem))
             {
-                var pemReader = new PemReader(reader1);
+                var pemReader = new PemReader(reader);
                 // The cast throws InvalidCastException if the PEM holds anything other than an RSA
                 // public key, such as a private key pair or certificate.
                 var keyParams = (RsaKeyParameters)pemReader.ReadObject();
                 pemReader.Reader.Close();
-                var rsaParameters = DotNetUtilities.ToRSAParameters(keyParams);
-
-                return rsaParameters;
+                return DotNetUtilities.ToRSAParameters(keyParams);
             }
         }
 
