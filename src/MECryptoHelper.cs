@@ -55,7 +55,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver
                 clientNonceStr = clientNonceStr.Substring(0, MEDriverConstants.MaximumClientNonceLength);
             }
 
-            clientNonceStr = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(clientNonceStr));
+            clientNonceStr = Convert.ToBase64String(Encoding.UTF8.GetBytes(clientNonceStr));
             // Padding is stripped, so a 32-character ASCII nonce (32 bytes, 44 Base64 characters
             // ending "=") becomes 43 characters.
             clientNonceStr = clientNonceStr.TrimEnd('=');

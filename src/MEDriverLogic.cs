@@ -91,7 +91,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver
 
                     // 32 random bytes give 44 Base64 characters. Keeping the first 32 matches
                     // MaximumClientNonceLength, so the helper never truncates it.
-                    clientNonce = System.Convert.ToBase64String(data).Substring(0, 32);
+                    clientNonce = Convert.ToBase64String(data).Substring(0, MEDriverConstants.MaximumClientNonceLength);
                 }
 
                 // Extract the RSA params from the wrapping key
@@ -163,11 +163,11 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver
                         HashInfo = new MEValidationHashInfo()
                         {
                             SymmetricKeyAndNonce =
-                                System.Convert.ToBase64String(measureResult.encryptedKeyAndNonce),
+                                Convert.ToBase64String(measureResult.encryptedKeyAndNonce),
                             SymmetricKeySize = (int) measureResult.symmetricKeySize,
                             SymmetricIvSize = (int) measureResult.symmetricIvSize,
-                            Hashes = System.Convert.ToBase64String(measureResult.regionData),
-                            GcmTag = System.Convert.ToBase64String(measureResult.tag)
+                            Hashes = Convert.ToBase64String(measureResult.regionData),
+                            GcmTag = Convert.ToBase64String(measureResult.tag)
                         }
                     };
                     validationRequestList.Add(sealInfo);
