@@ -38,7 +38,7 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver
         /// </summary>
         public MEDriverPlugin(Client.Framework.Agent.IAgent agent) : base(agent, new Guid(PluginId), null, PluginLogId)
         {
-            // Plugin Info (ActionPlugin.cs) needs to be set in the contructor else Agent throws invalid Plugin runtime exception
+            // Plugin Info (ActionPlugin.cs) needs to be set in the constructor else Agent throws invalid Plugin runtime exception
             var pluginVersion = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion;
             PluginInfo = new AgentPluginInfo
             {
@@ -144,12 +144,12 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver
         /// Passes the request straight to the core logic inside InvokeFunction.
         /// </summary>
         public List<MEValidationRequest> RequestMeasurement(MECryptoInfo meCryptoInfo,
-            List<MEFirmwareInfo> meRangeInfoList)
+            List<MEFirmwareInfo> meFirmwareInfoList)
         {
             return InvokeFunction(() =>
             {
                 LogHelper.LogDebug("Requesting range measurements from core logic...");
-                var returnData = _coreLogic.RequestMeasurement(meCryptoInfo, meRangeInfoList);
+                var returnData = _coreLogic.RequestMeasurement(meCryptoInfo, meFirmwareInfoList);
                 LogHelper.LogDebug("Core Logic returned sealed measurement set");
 
                 return returnData;

@@ -8,6 +8,6 @@ namespace Torritix.TrustedDevice.Agent.Plugin.MEDriver.Interfaces
     /// </summary>
     public interface IMEDriverPlugin
     {
-        List<MEValidationRequest> RequestMeasurement(MECryptoInfo meCryptoInfo, List<MEFirmwareInfo> meRangeInfoList);
+        List<MEValidationRequest> RequestMeasurement(MECryptoInfo meCryptoInfo, List<MEFirmwareInfo> meFirmwareInfoList);
     }
 }
